@@ -113,11 +113,11 @@ namespace Set_7300Clock
         {
             List<Byte> buffer = new List<Byte>();
 
-            Byte value = (Byte)(serialPort.ReadByte() & 0xff);
-            while(value != 253)
+            Byte value = (Byte)serialPort.ReadByte();
+            while(value != 0xfd)
             {
                 buffer.Add(value);
-                value = (Byte)(serialPort.ReadByte() & 0xff);
+                value = (Byte)serialPort.ReadByte();
             }
             buffer.Add(value);
             
